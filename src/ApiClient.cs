@@ -13,7 +13,7 @@ namespace ZalvoTro
     // token 放请求头 token，operationID 用毫秒时间戳加随机数。
     internal sealed class ApiClient
     {
-        public const string Host = "https://im.example";
+        public static readonly string Host = Environment.GetEnvironmentVariable("ZALVOTRO_HOST") ?? "https://im.example";
 
         /// <summary>
         /// One HttpClient per ApiClient, reused for every request.

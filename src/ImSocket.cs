@@ -13,7 +13,7 @@ namespace ZalvoTro
     /// <summary>OpenIM 长连接：收发 WS 包（reqIdentifier/data），收发消息</summary>
     internal sealed class ImSocket : IDisposable
     {
-        const string WsHost = "wss://im.chat.example/msg_gateway";
+        static readonly string WsHost = Environment.GetEnvironmentVariable("ZALVOTRO_WS_HOST") ?? "wss://im.chat.example/msg_gateway";
         readonly ApiClient _api;
         readonly object _sendLock = new object();
         readonly SemaphoreSlim _sendGate = new SemaphoreSlim(1, 1);
