@@ -1055,7 +1055,7 @@ namespace ZalvoTro
                 if (m.Seq > _openLastSeq) _openLastSeq = m.Seq;
             }
 
-            if (_selectedItem != null) _selectedItem.Invalidate();
+            _convList.Invalidate(true);
         }
 
         /// <summary>
