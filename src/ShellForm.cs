@@ -323,6 +323,7 @@ namespace ZalvoTro
                         string token = JsonHelp.Str(cached, "imToken");
                         // Read even when the tokens are missing.
                         _savedEmail = JsonHelp.Str(cached, "email");
+                        _emailBox.Text = _savedEmail;
                         if (!string.IsNullOrEmpty(uid) && !string.IsNullOrEmpty(token))
                         {
                             _api.UserID = uid;

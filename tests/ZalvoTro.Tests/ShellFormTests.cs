@@ -75,6 +75,7 @@ namespace ZalvoTro.Tests
                 ui.WaitFor(() => ui.Get<ApiClient>("_api").UserID.Length == 0, "the refused session");
                 Assert.Null(ui.Get<Panel>("_mainPanel"));
                 Assert.Contains(ui.Get<Panel>("_loginPanel"), ui.Form.Controls.Cast<Control>());
+                Assert.Equal(StandIn.Carol, ui.Get<TextBox>("_emailBox").Text);
             }
         }
 
