@@ -75,7 +75,7 @@ namespace ZalvoTro
                 "&platformID=5&operationID=" + DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() +
                 "&sdkType=js&isBackground=false&isMsgResp=true";
             RaiseLog("WS connecting...");
-            await ws.ConnectAsync(new Uri(url), ct).ConfigureAwait(false);
+            try { await ws.ConnectAsync(new Uri(url), ct).ConfigureAwait(false); } catch { ws.Dispose(); throw; }
             _ws = ws;
             RaiseLog("WS connected");
             var buf = new byte[64 * 1024];
@@ -128,11 +128,12 @@ namespace ZalvoTro
             {
                 // IsConnected only turns true after a frame with reqIdentifier 0 and errCode 0
                 // arrives, and then 900 ms later, not when the socket opens. SendTextAsync refuses
-                // to send until then.
+                // to send until then, and not at all if that socket has closed meanwhile.
+                ClientWebSocket ws = _ws;
                 Task.Run(async () =>
                 {
                     await Task.Delay(900);
-                    SetConnected(true);
+                    if (ReferenceEquals(_ws, ws)) SetConnected(true);
                 });
                 return;
             }

@@ -854,6 +854,8 @@ namespace ZalvoTro
                 // Ascending order makes bubbles append oldest first and leaves _openLastSeq at the
                 // highest seq.
                 msgs.Sort(delegate(Msg a, Msg b) { return a.Seq.CompareTo(b.Seq); });
+                // A late result for a conversation that is no longer open is dropped.
+                if (_openConv.ConversationID != conv.ConversationID) return;
 
                 // Clears again after the await, so anything HandleIncoming appended during the
                 // fetch is removed. It only comes back if it falls inside the fetched history.
@@ -997,15 +999,18 @@ namespace ZalvoTro
             // dropped by AddMessage's dedupe.
             echo.ClientMsgID = "c" + echo.SendTime.ToString(System.Globalization.CultureInfo.InvariantCulture);
             AddMessage(echo, true);
+            Conv conv = _openConv;
 
             try
             {
                 await _socket.SendTextAsync(
                     _openConv.SessionType == 1 ? _openConv.PeerID : string.Empty,
                     _openConv.GroupID, _openConv.SessionType, text, echo.ClientMsgID);
-                _openConv.LastText = text;
-                _openConv.LastTime = echo.SendTime;
-                if (_selectedItem != null) _selectedItem.Invalidate();
+                // A refresh during the send leaves the open conversation as a fresh Conv.
+                if (_openConv.ConversationID == conv.ConversationID) conv = _openConv;
+                conv.LastText = text;
+                conv.LastTime = echo.SendTime;
+                _convList.Invalidate(true);
             }
             catch (Exception ex)
             {
@@ -1116,9 +1121,11 @@ namespace ZalvoTro
                 if (!seqs.TryGetValue(_openConv.ConversationID, out maxSeq)) return;
                 if (maxSeq <= _openLastSeq) return;
 
+                Conv conv = _openConv;
                 List<Msg> msgs = await _api.GetHistoryAsync(
                     _openConv.ConversationID, Math.Max(0, _openLastSeq), maxSeq + 1, 50);
                 msgs.Sort(delegate(Msg a, Msg b) { return a.Seq.CompareTo(b.Seq); });
+                if (_openConv.ConversationID != conv.ConversationID) return;
 
                 foreach (Msg m in msgs)
                 {

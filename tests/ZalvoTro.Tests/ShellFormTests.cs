@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
@@ -90,6 +91,12 @@ namespace ZalvoTro.Tests
                 List<Msg> history = ui.Run(() => ui.Get<ApiClient>("_api").GetHistoryAsync(StandIn.Group, 0, group.MaxSeq + 1, 60));
                 List<Control> wraps = ui.Get<FlowLayoutPanel>("_messages").Controls.Cast<Control>().ToList();
                 Assert.Equal(history.Select(m => m.Text), wraps.Select(w => ((Bubble)w.Tag).Text));
+                // 先点开的单聊，其历史在群聊打开之后才到
+                Task late = (Task)typeof(ShellForm).GetMethod("LoadHistoryAsync", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(ui.Form, new object[] { ui.Item(StandIn.AliceBob).Conv });
+                ui.WaitFor(() => late.IsCompleted, "the late history");
+                Assert.Equal(wraps, ui.Get<FlowLayoutPanel>("_messages").Controls.Cast<Control>());
+                Assert.Equal(history.Max(m => m.Seq), ui.Get<long>("_openLastSeq"));
                 foreach (Control wrap in wraps)
                 {
                     Bubble bubble = (Bubble)wrap.Tag;
