@@ -7,7 +7,7 @@ using System.Web.Script.Serialization;
 namespace ZalvoTro
 {
     // 命令行自检：登录 +拉会话 +拉历史 + 发消息 + 收推送 +校验服务端落库；结果写
-    // %TEMP%\feigeliao-smoke.txt，RESULT=PASS/FAIL。
+    // %TEMP%\zalvotro-smoke.txt，RESULT=PASS/FAIL。
     internal static class Smoke
     {
         public static async Task RunAsync(string email, string password)
@@ -45,11 +45,10 @@ namespace ZalvoTro
                     log.Add("  last msg time=" + t.ToString("HH:mm:ss"));
                 }
 
-                string selfConv = "si_" + (string.CompareOrdinal(api.UserID, api.UserID) <= 0
-                    ? api.UserID + "_" + api.UserID : api.UserID + "_" + api.UserID);
+                string selfConv = "si_" + api.UserID + "_" + api.UserID;
                 string tag = "PC自测 " + DateTime.Now.ToString("HH:mm:ss");
 
-                var pushedText = (string)null;
+                string pushedText = null;
                 sock = new ImSocket(api);
                 sock.Log += s => log.Add("  ws: " + s);
                 // Only texts starting with the tag prefix count, so other incoming pushes are
