@@ -235,8 +235,7 @@ namespace ZalvoTro
             {
                 return result;
             }
-            object convObj = DictExt.GetValueOrDefault(msgs, conversationID);
-            Dictionary<string, object> convBag = JsonHelp.Dict(convObj);
+            Dictionary<string, object> convBag = JsonHelp.Dict(DictExt.GetValueOrDefault(msgs, conversationID));
             if (convBag == null)
             {
                 return result;

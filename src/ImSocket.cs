@@ -15,7 +15,6 @@ namespace ZalvoTro
     {
         static readonly string WsHost = Environment.GetEnvironmentVariable("ZALVOTRO_WS_HOST") ?? "wss://im.chat.example/msg_gateway";
         readonly ApiClient _api;
-        readonly object _sendLock = new object();
         readonly SemaphoreSlim _sendGate = new SemaphoreSlim(1, 1);
         readonly JavaScriptSerializer _json = new JavaScriptSerializer();
         ClientWebSocket _ws;

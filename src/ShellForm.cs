@@ -571,7 +571,7 @@ namespace ZalvoTro
             _input.ScrollBars = ScrollBars.Vertical;
             _input.KeyDown += async delegate(object s, KeyEventArgs e)
             {
-                if ((e.KeyCode == Keys.Return || e.KeyCode == Keys.Enter) && !e.Shift)
+                if (e.KeyCode == Keys.Return && !e.Shift)
                 {
                     e.SuppressKeyPress = true;
                     await SendCurrentAsync();
@@ -676,7 +676,7 @@ namespace ZalvoTro
                     Math.Max(0, sidebar.ClientSize.Height - me.Height));
             };
             // Starting values only. chat.Resize replaces them once the panel has its real width.
-            _inputWrap.Width = Math.Max(220, 686);
+            _inputWrap.Width = 686;
             _input.Width = _inputWrap.Width - 24;
             _sendBtn.Location = new Point(730, 14);
         }
